@@ -222,7 +222,7 @@ namespace FlatHoe
 
             // saves the deltas to the zone and refreshes the heightmap
             fields.Method("Save", new object[] { false }).GetValue();
-            hmap.Poke(0, false);
+            hmap.Poke(false);
         }
 
         /// <summary>
