@@ -201,9 +201,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class => Components.OfType<T>().FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class =>
-            GetComponents<T>().Concat(transform.Children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
-
-        IEnumerable<T> GetComponents<T>() where T : class => Components.OfType<T>();
+            Components.OfType<T>().Concat(transform.Children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
 
         /// <summary>Calls the named method, public or not, on every component that has it.</summary>
         public void SendMessage(string method)
