@@ -10,9 +10,11 @@ namespace FlatHoe
     /// Turns the hoe's level ground into a flatten tool: a preview of the mark, its size on the mouse
     /// wheel, its shape on a key, a sloped edge, clearing of trees and rocks, and undo on a key.
     /// </summary>
-    [BepInPlugin("flathoe", "FlatHoe", "1.0.0")]
+    [BepInPlugin(Guid, "FlatHoe", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
+        /// <summary>The plug-in's id, which also owns its Harmony patches.</summary>
+        const string Guid = "flathoe";
         /// <summary>Each wheel notch changes the radius by this much, and the radius never goes below it.</summary>
         const float RadiusStep = 0.5f;
 
@@ -41,7 +43,7 @@ namespace FlatHoe
             _undoKey = Config.Bind("Keys", "UndoKey", KeyCode.Z, "Undoes the last flattening");
             _shapeKey = Config.Bind("Keys", "ShapeKey", KeyCode.Q, "Switches between a circle and a square");
 
-            new Harmony("flathoe").PatchAll();
+            new Harmony(Guid).PatchAll();
             LogInfo("FlatHoe 1.0.0 loaded.");
         }
 
