@@ -140,7 +140,7 @@ namespace FlatHoe
 
             // The ring follows the slope outward until the ground is within the edge slope of the
             // centre height, or until the edge width is reached.
-            float minStep = Plugin.EdgeSlope.Value;
+            float slope = Plugin.EdgeSlope.Value;
             float outMax = Plugin.EdgeWidth;
             // The step is at least 0.5 so a narrow edge does not cause dense sampling, and the
             // search uses about 12 steps at most. An edge width of 3 gives a step of 0.5 (6
@@ -166,7 +166,7 @@ namespace FlatHoe
                 // first step, plus 0.05. The first step therefore needs the ground within 0.05 of
                 // the centre height to stop. With an edge width of 0 the loop never runs, and the
                 // ring stays on the edge point at its own ground height.
-                for (float r = dr; outMax > 0f && Mathf.Abs(gPrev - center.y) > minStep * (r - dr) + 0.05f && r <= outMax; r += dr)
+                for (float r = dr; outMax > 0f && Mathf.Abs(gPrev - center.y) > slope * (r - dr) + 0.05f && r <= outMax; r += dr)
                 {
                     bp = p + dir * r;
                     gPrev = GroundY(center + facing * bp);
